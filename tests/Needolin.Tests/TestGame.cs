@@ -62,10 +62,26 @@ public sealed class TestGame : IDisposable
         return path;
     }
 
-    public void SetConfig(string key, string value)
+    /// <summary>Sets a saved setting, in a config file that need not exist yet.</summary>
+    public void SetConfig(string key, string value, string section = "Playback")
     {
+        if (!File.Exists(ConfigFile))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile)!);
+            File.WriteAllText(ConfigFile, "[" + section + "]\n" + key + " = " + value + "\n");
+            return;
+        }
         var lines = File.ReadAllLines(ConfigFile).Select(l => l.StartsWith(key + " = ") ? key + " = " + value : l);
         File.WriteAllLines(ConfigFile, lines);
+    }
+
+    /// <summary>The MP3 kept under Data/, copied into Tracks.</summary>
+    public string AddMp3(string relativePath)
+    {
+        string path = Path.Combine(Tracks, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "tone.mp3"), path);
+        return path;
     }
 
     public void Dispose()
