@@ -183,12 +183,13 @@ public sealed class GameHost : IDisposable
         return sb.ToString().TrimEnd();
     }
 
-    // click TEXT [N]
+    // click TEXT [N]; a text that was drawn whole, such as "Mix · 2", takes no N.
     string Click(string[] words, string rest)
     {
         int number = 1;
         string text = rest;
-        if (words.Length > 2 && int.TryParse(words[^1], NumberStyles.None, CultureInfo.InvariantCulture, out int n))
+        if (words.Length > 2 && int.TryParse(words[^1], NumberStyles.None, CultureInfo.InvariantCulture, out int n) &&
+            !GuiHost.Drawn.Any(c => c.Text == rest))
         {
             number = n;
             text = rest.Substring(0, rest.Length - words[^1].Length).TrimEnd();
