@@ -120,9 +120,10 @@ namespace UnityEngine
         internal override void OnDestroy()
         {
             base.OnDestroy();
+            Transform[] children = Live.OfType<Transform>().Where(t => ReferenceEquals(t.parent, transform)).ToArray();
             foreach (Component component in Components.ToArray())
                 Destroy(component);
-            foreach (Transform child in Live.OfType<Transform>().Where(t => t.parent == transform).ToArray())
+            foreach (Transform child in children)
                 Destroy(child.gameObject);
         }
     }
