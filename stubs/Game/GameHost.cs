@@ -47,7 +47,7 @@ public sealed class GameHost : IDisposable
                      .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
         {
             var plugin = (BaseUnityPlugin)manager.AddComponent(type);
-            if (plugin != null && !File.Exists(plugin.Config.ConfigFilePath))
+            if (!File.Exists(plugin.Config.ConfigFilePath))
                 plugin.Config.Save();
         }
     }

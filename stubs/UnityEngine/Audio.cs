@@ -11,11 +11,11 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioType { MPEG = 13, WAV = 20 }
 
     public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
 
-    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
+    public enum AudioClipLoadType { DecompressOnLoad }
 
     public sealed class AudioClip : Object
     {

@@ -331,8 +331,8 @@ namespace UnityEngine
 
     public enum EventType
     {
-        MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout,
-        DragUpdated, DragPerform, Ignore, Used, ContextClick
+        MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint,
+        DragUpdated, DragPerform, Used, ContextClick
     }
 
     public sealed class Event
@@ -355,7 +355,6 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         static Texture2D _white;
-        Color _pixel = Color.white;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
@@ -363,7 +362,9 @@ namespace UnityEngine
 
         public static Texture2D whiteTexture => _white == null ? _white = new Texture2D(1, 1, TextureFormat.RGBA32, false) : _white;
 
-        public void SetPixel(int x, int y, Color color) => _pixel = color;
+        public void SetPixel(int x, int y, Color color)
+        {
+        }
 
         public void Apply()
         {

@@ -112,8 +112,6 @@ namespace UnityEngine
             return component;
         }
 
-        public T GetComponent<T>() where T : Component => Components.OfType<T>().FirstOrDefault();
-
         public static GameObject Find(string name)
             => Live.OfType<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
 

@@ -94,14 +94,15 @@ public class DualTests
     [Fact]
     public void EachSideShufflesThroughAllItsTracksAndKeepsItsOrderAcrossASwitch()
     {
-        using var game = GameWithDualPlaylist("w1,w2,w3", "c1", shuffle: true, seconds: 1.5);
+        // Long enough that the switches come before the next track is preloaded.
+        using var game = GameWithDualPlaylist("w1,w2,w3", "c1", shuffle: true, seconds: 20);
         game.Start().Run("wait 0.2");
         string first = Playing(game);
         game.Run("scene Boss_Arena", "wait 1");
         Assert.Equal("c1", Playing(game));
         game.Run("scene Town", "wait 0.5");
         string second = Playing(game);
-        game.Run("wait 1.5");
+        game.Run("wait 21");
         string third = Playing(game);
 
         Assert.Equal(new[] { "w1", "w2", "w3" }, new[] { first, second, third }.OrderBy(n => n));
