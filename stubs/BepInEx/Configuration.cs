@@ -65,6 +65,8 @@ namespace BepInEx.Configuration
                     {
                         foreach (string line in entry.Description.Description.Split('\n'))
                             writer.WriteLine("## " + line.TrimEnd());
+                        if (entry.Description.AcceptableValues != null)
+                            writer.WriteLine(entry.Description.AcceptableValues.ToDescriptionString());
                         writer.WriteLine(entry.Definition.Key + " = " + entry.GetSerializedValue());
                         writer.WriteLine();
                     }
@@ -106,16 +108,20 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         /// <summary>The nearest acceptable value.</summary>
-        public abstract object Clamp(object value);
+        public virtual object Clamp(object value) => value;
+
+        /// <summary>The "# ..." line that the file shows above the setting.</summary>
+        public abstract string ToDescriptionString();
     }
 
+    /// <summary>Listed in the file; a stored value outside the list reaches the plugin as it is.</summary>
     public sealed class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         readonly T[] _values;
 
         public AcceptableValueList(params T[] acceptableValues) => _values = acceptableValues;
 
-        public override object Clamp(object value) => _values.Contains((T)value) ? value : _values[0];
+        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", _values);
     }
 
     public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -130,6 +136,9 @@ namespace BepInEx.Configuration
         }
 
         public override object Clamp(object value) => _min.CompareTo(value) > 0 ? _min : _max.CompareTo(value) < 0 ? _max : value;
+
+        public override string ToDescriptionString()
+            => FormattableString.Invariant($"# Acceptable value range: From {_min} to {_max}");
     }
 
     public abstract class ConfigEntryBase

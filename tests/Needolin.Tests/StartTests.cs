@@ -35,10 +35,13 @@ public class StartTests
         using var game = new TestGame();
         game.Start().Run("wait 0.1");
         game.SetConfig("Volume", "0.4");
+        game.SetConfig("CombatDetectionMode", "Всегда босс/бой");
         game.Restart().Run("wait 1");
 
         Assert.Contains("volume=0.40", game.Music);
-        Assert.Contains("Volume = 0.4\n", File.ReadAllText(game.ConfigFile).Replace("\r", ""));
+        string config = File.ReadAllText(game.ConfigFile).Replace("\r", "");
+        Assert.Contains("Volume = 0.4\n", config);
+        Assert.Contains("CombatDetectionMode = Combat\n", config);
     }
 
     [Fact]
