@@ -87,7 +87,7 @@ namespace Needolin
             SavePlaylistStore();
             ResetShuffleBag();
             List<string> newTracks=GetActivePlaylistTracks();
-            if(newTracks.Count==0){_status=T("Плейлист «")+name+T("» пуст. Добавьте треки из библиотеки.");return;}
+            if(newTracks.Count==0){_status=T("Плейлист «")+GetPlaylistDisplayName(name)+T("» пуст. Добавьте треки из библиотеки.");return;}
 
             if(_shufflePlayback.Value)
             {
@@ -101,7 +101,7 @@ namespace Needolin
                 if(!_customReady||!newTracks.Contains(_selectedTrack.Value,StringComparer.OrdinalIgnoreCase))
                 {SelectTrackFromFolder(newTracks[0]);return;}
 
-                _status=T("Выбран плейлист «")+name+T("». Текущий трек продолжает играть.");
+                _status=T("Выбран плейлист «")+GetPlaylistDisplayName(name)+T("». Текущий трек продолжает играть.");
             }
         }
         void AddTrackToActivePlaylist(string path)

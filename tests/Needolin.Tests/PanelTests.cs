@@ -145,7 +145,9 @@ public class PanelTests
         game.AddWav("a.wav", 30);
         game.AddWav("b.wav", 30);
         game.Start().Run("wait 0.2", "key F5", "click PLAYLISTS", "type 1 Both", "click +", "click TRACKS", "click +", "click ▶ 2", "wait 0.2", "click +", "click PLAYLISTS");
-        game.Run("click All tracks · 2", "click Both · 2");
+        game.Run("click All tracks · 2");
+        Assert.EndsWith("Selected playlist «All tracks». The current track keeps playing.", game.Screen());
+        game.Run("click Both · 2");
         Assert.EndsWith("Selected playlist «Both». The current track keeps playing.", game.Screen());
         Assert.Contains("Needolin_UserTrack_b.wav", game.Music);
 
