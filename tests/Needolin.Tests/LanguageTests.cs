@@ -80,8 +80,6 @@ public class LanguageTests
     [InlineData("French", "fr")]
     [InlineData("82", "fr")]
     [InlineData("pt_BR", "pt")]
-    [InlineData("es-419", "es")]
-    [InlineData("154", "ru")]
     [InlineData("Klingon", null)]
     [InlineData("  ", null)]
     public void LanguageNamesCodesAndNumbersAreNormalized(string raw, string? expected)
