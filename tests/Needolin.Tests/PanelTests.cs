@@ -77,8 +77,10 @@ public class PanelTests
             Assert.Contains("Library refreshed · 3 files", game.Screen());
             Assert.Contains("Gamma", game.Screen());
 
-            game.Run("click Open Tracks", "wait 1");
-            Assert.Equal(game.Tracks, File.ReadAllText(Path.Combine(game.Folder, "opened")).Trim().Trim('"'));
+            game.Run("click Open Tracks");
+            string opened = Path.Combine(game.Folder, "opened");
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0, 10000));
+            Assert.Equal(game.Tracks, File.ReadAllText(opened).Trim().Trim('"'));
         }
         finally
         {
