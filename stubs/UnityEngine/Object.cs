@@ -185,6 +185,8 @@ namespace UnityEngine
         readonly Stack<IEnumerator> _routines = new Stack<IEnumerator>();
         AsyncOperation _waitingFor;
         internal bool Done;
+        // A routine started during a frame has run to its first yield and resumes the frame after.
+        internal readonly int StartFrame = Time.frameCount;
 
         internal Coroutine(IEnumerator routine) => _routines.Push(routine);
 
@@ -267,7 +269,7 @@ namespace UnityEngine
             foreach (MonoBehaviour behaviour in behaviours)
             {
                 foreach (Coroutine coroutine in behaviour.Coroutines.ToArray())
-                    if (!behaviour.Destroyed && behaviour.gameObject.activeInHierarchy)
+                    if (!behaviour.Destroyed && behaviour.gameObject.activeInHierarchy && coroutine.StartFrame != Time.frameCount)
                         coroutine.Step();
                 behaviour.Coroutines.RemoveAll(c => c.Done);
             }
