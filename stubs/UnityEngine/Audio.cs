@@ -52,7 +52,16 @@ namespace UnityEngine
             {
                 using (var reader = new WaveFileReader(new MemoryStream(bytes)))
                 {
-                    ISampleProvider provider = reader.ToSampleProvider();
+                    // An extensible file is read as the plain format that its sub-format GUID begins with
+                    // (PCM or float), of the same rate, bits and channels.
+                    WaveFormat format = reader.WaveFormat;
+                    IWaveProvider source = reader;
+                    if (format.Encoding == WaveFormatEncoding.Extensible && format is WaveFormatExtraData extensible)
+                        source = new RawSourceWaveStream(reader, WaveFormat.CreateCustomFormat(
+                            (WaveFormatEncoding)BitConverter.ToUInt16(extensible.ExtraData, 6), format.SampleRate,
+                            format.Channels, format.AverageBytesPerSecond, format.BlockAlign, format.BitsPerSample));
+                    ISampleProvider provider = source.ToSampleProvider();
+                    buffer = new float[format.Channels * 4096]; // whole frames, as the reader needs
                     while ((read = provider.Read(buffer, 0, buffer.Length)) > 0)
                         samples.AddRange(new ArraySegment<float>(buffer, 0, read));
                     channels = reader.WaveFormat.Channels;

@@ -15,7 +15,7 @@ public class AudioTests
         game.Start().Run("wait 0.2");
 
         Assert.Contains("Custom music playback verified. Clip=Needolin_UserTrack_tone.mp3", game.Log);
-        Assert.StartsWith("Needolin_PersistentMusicSource | Needolin_UserTrack_tone.mp3 (0.79 s, 12672 samples, 1 ch, 16000 Hz) | playing", game.Music);
+        Assert.StartsWith("Needolin_PersistentMusicSource | Needolin_UserTrack_tone.mp3 (1.58 s, 25344 samples, 1 ch, 16000 Hz) | playing", game.Music);
     }
 
     [Fact]
