@@ -46,7 +46,7 @@ namespace UnityEngine
         internal static AudioClip Decode(byte[] bytes, AudioType type)
         {
             var samples = new List<float>();
-            var buffer = new float[16384];
+            float[] buffer;
             int read, channels, frequency;
             if (type == AudioType.WAV)
             {
@@ -64,14 +64,15 @@ namespace UnityEngine
                     buffer = new float[format.Channels * 4096]; // whole frames, as the reader needs
                     while ((read = provider.Read(buffer, 0, buffer.Length)) > 0)
                         samples.AddRange(new ArraySegment<float>(buffer, 0, read));
-                    channels = reader.WaveFormat.Channels;
-                    frequency = reader.WaveFormat.SampleRate;
+                    channels = format.Channels;
+                    frequency = format.SampleRate;
                 }
             }
             else if (type == AudioType.MPEG)
             {
                 using (var reader = new MpegFile(new MemoryStream(bytes)))
                 {
+                    buffer = new float[16384];
                     while ((read = reader.ReadSamples(buffer, 0, buffer.Length)) > 0)
                         samples.AddRange(new ArraySegment<float>(buffer, 0, read));
                     channels = reader.Channels;
