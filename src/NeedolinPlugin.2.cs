@@ -253,6 +253,11 @@ namespace Needolin
                         Logger.LogWarning("Could not load playlist data from " + candidate + ": " + candidateEx.Message);
                     }
                 }
+                // A main file that exists but was not loaded is moved aside under a dated name.
+                // The save below would otherwise move it to the backup, and the save after that
+                // would delete it.
+                if (loadedFrom != PlaylistsFile && File.Exists(PlaylistsFile))
+                    File.Move(PlaylistsFile, PlaylistsFile + "." + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".unreadable");
             }
             catch (Exception ex) { Logger.LogError("Could not read playlist data: " + ex); }
 

@@ -77,6 +77,18 @@ public class StartTests
     }
 
     [Fact]
+    public void ADamagedPlaylistFileWithNoBackupIsKeptThroughLaterSaves()
+    {
+        using var game = new TestGame();
+        Directory.CreateDirectory(Path.GetDirectoryName(game.PlaylistsFile)!);
+        File.WriteAllText(game.PlaylistsFile, "{\"Playlists\":[{\"Name\":\"Keep me\",\"Tracks\":[]}]");
+        game.Start().Run("wait 0.2", "click PLAYLISTS", "type 1 New", "click +");
+
+        Assert.Contains("\"Name\":\"New\"", File.ReadAllText(game.PlaylistsFile));
+        Assert.Contains(Directory.GetFiles(Path.GetDirectoryName(game.PlaylistsFile)!), f => File.ReadAllText(f).Contains("Keep me"));
+    }
+
+    [Fact]
     public void LoadingDropsBlankReservedAndDuplicateNames()
     {
         using var game = new TestGame();
