@@ -347,13 +347,13 @@ namespace Needolin
             {
                 // Timeout in seconds.
                 request.timeout = 120;
-                DownloadHandlerAudioClip delegateHandler = request.downloadHandler as DownloadHandlerAudioClip;
-                if (delegateHandler != null)
+                DownloadHandlerAudioClip audioClipHandler = request.downloadHandler as DownloadHandlerAudioClip;
+                if (audioClipHandler != null)
                 {
                     // The whole file is decoded into memory, so samples and length are valid for
                     // IsUsableClip and for the shuffle timer.
-                    delegateHandler.compressed = false;
-                    delegateHandler.streamAudio = false;
+                    audioClipHandler.compressed = false;
+                    audioClipHandler.streamAudio = false;
                 }
  
                 yield return request.SendWebRequest();
@@ -369,7 +369,7 @@ namespace Needolin
                 {
                     // The handler's clip is preferred, and GetContent is tried only if it returns
                     // null.
-                    clip = delegateHandler != null ? delegateHandler.audioClip : null;
+                    clip = audioClipHandler != null ? audioClipHandler.audioClip : null;
                     if (clip == null)
                     {
                         clip = DownloadHandlerAudioClip.GetContent(request);

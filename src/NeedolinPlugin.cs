@@ -259,9 +259,9 @@ public sealed partial class NeedolinPlugin : BaseUnityPlugin
             startTrack = _selectedTrack.Value;
         else if (string.IsNullOrEmpty(startTrack))
         {
-            var first = GetActivePlaylistTracks();
-            if (first.Count > 0)
-                startTrack = first[0];
+            var playlistTracks = GetActivePlaylistTracks();
+            if (playlistTracks.Count > 0)
+                startTrack = playlistTracks[0];
         }
 
         if (!string.IsNullOrEmpty(startTrack))
