@@ -166,8 +166,8 @@ namespace Needolin
         {
             object value;
             // Values that are not strings, including JSON null and numbers, give the fallback.
-            if (!map.TryGetValue(key, out value) || !(value is string)) return fallback;
-            return (string)value;
+            if (!map.TryGetValue(key, out value) || !(value is string text)) return fallback;
+            return text;
         }
 
         private static int ReadJsonInt(Dictionary<string, object> map, string key, int fallback)
@@ -190,7 +190,7 @@ namespace Needolin
             List<object> list = raw as List<object>;
             if (list == null) throw new InvalidDataException(key + " must be a JSON array.");
             foreach (object item in list)
-                if (item is string) result.Add((string)item);
+                if (item is string text) result.Add(text);
             return result;
         }
 

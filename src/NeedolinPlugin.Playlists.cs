@@ -216,7 +216,7 @@ namespace Needolin
                 if(!memberMap.TryGetValue(memberName,out System.Reflection.MemberInfo member)){
                     // Properties win over fields with the same name. Misses are cached as null
                     // too, so an absent member is looked up only once per type.
-                    member=(System.Reflection.MemberInfo)type.GetProperty(memberName,System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic)??(System.Reflection.MemberInfo)type.GetField(memberName,System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic);memberMap[memberName]=member;}
+                    member=(System.Reflection.MemberInfo)type.GetProperty(memberName,System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic)??type.GetField(memberName,System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic);memberMap[memberName]=member;}
                 if(member is System.Reflection.PropertyInfo property)return property.GetValue(instance,null);
                 if(member is System.Reflection.FieldInfo field)return field.GetValue(instance);
             }catch{}
