@@ -397,13 +397,13 @@ public sealed partial class NeedolinPlugin : BaseUnityPlugin
         else
         {
             // Only the rows inside the viewport are drawn, and spacers above and below stand in
-            // for the rest so the scroll height stays right. For rows 48 high, scroll y 500 gives
-            // first = 10. Clamping to Count makes visibleCount 0 if the list shrank below the
+            // for the rest so the scroll height stays right. With LibraryRowHeight 52, scroll y 520
+            // gives first = 10. Clamping to Count makes visibleCount 0 if the list shrank below the
             // scroll position.
             int first = Mathf.Clamp(Mathf.FloorToInt(_tracksScrollPosition.y / LibraryRowHeight), 0, visibleTracks.Count);
             float viewportHeight = Mathf.Max(220f, _window.height - 170f);
             // Viewport height is the window height minus 170, but never below 220. A 600-high
-            // window gives 430, which is 9 rows of 48 plus 2 extra for the rows cut off at the top
+            // window gives 430, which is 9 rows of 52 plus 2 extra for the rows cut off at the top
             // and bottom edges.
             int visibleCount = Mathf.Min(visibleTracks.Count - first, Mathf.CeilToInt(viewportHeight / LibraryRowHeight) + 2);
             if (first > 0)

@@ -212,7 +212,7 @@ namespace Needolin
             GUILayout.Label(T("Язык интерфейса"), _uiBodyStyle, GUILayout.Width(132));
             GUILayout.Label(GetUiLanguageDisplayName(), _uiSectionStyle, GUILayout.ExpandWidth(true), GUILayout.Height(27));
             GUILayout.EndHorizontal();
-            // Lays out four language buttons per row. With 10 options the rows hold 4, 4 and 2.
+            // Lays out four language buttons per row. With 12 options the rows hold 4, 4 and 4.
             for (int row = 0; row < UiLanguageOptions.Length; row += 4)
             {
                 GUILayout.BeginHorizontal();
